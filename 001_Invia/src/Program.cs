@@ -7,16 +7,16 @@ namespace Invia
     internal class Program
     {
         // server SMTP
-        private const string ServerSmtp = "smtp.gmail.com";
+        private static readonly string ServerSmtp = Environment.GetEnvironmentVariable("ServerSmtp") ?? "smtp.gmail.com";
         // porta SMTP
-        private const int PortaSmtp = 587;
+        private static readonly int PortaSmtp = int.Parse(Environment.GetEnvironmentVariable("PortaSmtp") ?? "587");
         // usare SSL?
-        private const bool AbilitaSSL = true;
+        private static readonly bool AbilitaSSL = bool.Parse(Environment.GetEnvironmentVariable("AbilitaSSL") ?? "true");
 
         // indirizzo email mittente
-        private const string EmailFrom = "@gmail.com";
+        private static readonly string EmailFrom = Environment.GetEnvironmentVariable("EmailFrom") ?? "@gmail.com";
         // indirizzo email destinatario
-        private const string EmailTo = "@gmail.com";
+        private static readonly string EmailTo = Environment.GetEnvironmentVariable("EmailTo") ?? "@gmail.com";
 
         private static void Main(string[] args)
         {
@@ -32,7 +32,7 @@ namespace Invia
             messaggio.Subject = string.Format("Messaggio di test - {0}", DateTime.Now);
             messaggio.Body = string.Format("Messaggio di test inviato al server SMTP {0}", ServerSmtp);
             messaggio.IsBodyHtml = false;
-            messaggio.Attachments.Add(new System.Net.Mail.Attachment(@"..\..\computer.jpg"));
+            messaggio.Attachments.Add(new System.Net.Mail.Attachment(@"../../computer.jpg"));
 
             var client = new SmtpClient(ServerSmtp, PortaSmtp);
 

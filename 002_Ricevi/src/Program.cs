@@ -11,13 +11,13 @@ namespace Ricevi
     {
         // Impostare i seguenti parametri relativi all'account da leggere
 
-        private const string ServerPop = "pop.gmail.com";
-        private const int PortaPop = 995;
+        private static readonly string ServerPop = Environment.GetEnvironmentVariable("ServerPop") ?? "pop.gmail.com";
+        private static readonly int PortaPop = int.Parse(Environment.GetEnvironmentVariable("PortaPop") ?? "995");
         /// <summary>
         /// Port 995 is used together with SSL, because the connection is secure from the start.
         /// </summary>
-        private const bool AbilitaSSL = true;
-        private const string Account = "@gmail.com";
+        private static readonly bool AbilitaSSL = bool.Parse(Environment.GetEnvironmentVariable("AbilitaSSL") ?? "true");
+        private static readonly string Account = Environment.GetEnvironmentVariable("Account") ?? "@gmail.com";
 
         static void Main(string[] args)
         {

@@ -1,0 +1,56 @@
+// Sostituto (stub) di OpenPop.NET, che qui non si può avere: passa il lavoro a MailKit.
+// Contiene solo i membri che Ricevi usa.
+using MailKit.Security;
+using OpenPop.Mime;
+using OpenPop.Pop3.Exceptions;
+using System;
+
+namespace OpenPop.Pop3
+{
+    public class Pop3Client
+    {
+        private readonly MailKit.Net.Pop3.Pop3Client client = new MailKit.Net.Pop3.Pop3Client();
+
+        public void Connect(string hostname, int port, bool useSsl)
+        {
+            client.Connect(hostname, port, useSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None);
+        }
+
+        public void Authenticate(string username, string password)
+        {
+            try
+            {
+                client.Authenticate(username, password);
+            }
+            catch (AuthenticationException e)
+            {
+                throw new InvalidLoginException(e.Message, e);
+            }
+        }
+
+        public int GetMessageCount()
+        {
+            return client.Count;
+        }
+
+        // I messaggi sono numerati da 1, MailKit li conta da 0
+        public Message GetMessage(int messageNumber)
+        {
+            return new Message(client.GetMessage(messageNumber - 1));
+        }
+
+        public void Disconnect()
+        {
+            client.Disconnect(true);
+        }
+    }
+}
+
+namespace OpenPop.Pop3.Exceptions
+{
+    // Il server ha rifiutato l'account o la password; Message è il motivo dato dal server
+    public class InvalidLoginException : Exception
+    {
+        public InvalidLoginException(string message, Exception innerException) : base(message, innerException) { }
+    }
+}
