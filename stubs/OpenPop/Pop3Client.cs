@@ -1,15 +1,23 @@
 // Sostituto (stub) di OpenPop.NET, che qui non si può avere: passa il lavoro a MailKit.
 // Contiene solo i membri che Ricevi usa.
+using MailKit;
 using MailKit.Security;
 using OpenPop.Mime;
 using OpenPop.Pop3.Exceptions;
 using System;
+using System.Text;
 
 namespace OpenPop.Pop3
 {
     public class Pop3Client
     {
-        private readonly MailKit.Net.Pop3.Pop3Client client = new MailKit.Net.Pop3.Pop3Client();
+        private readonly UltimaRisposta risposta = new UltimaRisposta();
+        private readonly MailKit.Net.Pop3.Pop3Client client;
+
+        public Pop3Client()
+        {
+            client = new MailKit.Net.Pop3.Pop3Client(risposta);
+        }
 
         public void Connect(string hostname, int port, bool useSsl)
         {
@@ -24,7 +32,7 @@ namespace OpenPop.Pop3
             }
             catch (AuthenticationException e)
             {
-                throw new InvalidLoginException(e.Message, e);
+                throw new InvalidLoginException(risposta.Testo.Replace("-ERR", "").Trim(), e);
             }
         }
 
@@ -42,6 +50,17 @@ namespace OpenPop.Pop3
         public void Disconnect()
         {
             client.Disconnect(true);
+        }
+
+        // Ricorda l'ultima risposta del server, che dice perché ha rifiutato il login
+        private class UltimaRisposta : IProtocolLogger
+        {
+            public string Testo = "";
+            public IAuthenticationSecretDetector AuthenticationSecretDetector { get; set; }
+            public void LogConnect(Uri uri) { }
+            public void LogClient(byte[] buffer, int offset, int count) { }
+            public void LogServer(byte[] buffer, int offset, int count) { Testo = Encoding.UTF8.GetString(buffer, offset, count); }
+            public void Dispose() { }
         }
     }
 }
