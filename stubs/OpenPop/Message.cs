@@ -1,5 +1,4 @@
 // Sostituto (stub) di OpenPop.NET, che qui non si può avere: passa il lavoro a MimeKit (con MailKit).
-// Contiene solo i membri che Ricevi usa.
 using MimeKit;
 using OpenPop.Mime.Header;
 using System.Collections.Generic;
@@ -15,7 +14,12 @@ namespace OpenPop.Mime
         public Message(MimeMessage messaggio)
         {
             this.messaggio = messaggio;
-            Headers = new MessageHeader(messaggio);
+            Headers = new MessageHeader
+            {
+                Subject = messaggio.Subject,
+                From = messaggio.From.Select(a => new RfcMailAddress(a)).FirstOrDefault(),
+                To = messaggio.To.Select(a => new RfcMailAddress(a)).ToList()
+            };
         }
 
         public MessageHeader Headers { get; }
@@ -23,8 +27,7 @@ namespace OpenPop.Mime
         // null se il messaggio non ha una parte di solo testo
         public MessagePart FindFirstPlainTextVersion()
         {
-            var testo = messaggio.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.IsPlain && !p.IsAttachment);
-            return testo != null ? new MessagePart(testo) : null;
+            return messaggio.BodyParts.OfType<TextPart>().Where(p => p.IsPlain && !p.IsAttachment).Select(p => new MessagePart(p)).FirstOrDefault();
         }
 
         public List<MessagePart> FindAllAttachments()
@@ -33,18 +36,11 @@ namespace OpenPop.Mime
         }
     }
 
-    public class MessagePart
+    public class MessagePart(MimePart parte)
     {
-        private readonly MimePart parte;
-
-        public MessagePart(MimePart parte)
-        {
-            this.parte = parte;
-        }
-
         public string FileName => parte.FileName;
 
-        // Il contenuto decodificato (per esempio da base64)
+        // Il contenuto decodificato
         public byte[] Body
         {
             get
@@ -55,10 +51,7 @@ namespace OpenPop.Mime
             }
         }
 
-        public string GetBodyAsText()
-        {
-            return ((TextPart)parte).Text;
-        }
+        public string GetBodyAsText() => ((TextPart)parte).Text;
     }
 }
 
@@ -66,31 +59,14 @@ namespace OpenPop.Mime.Header
 {
     public class MessageHeader
     {
-        public MessageHeader(MimeMessage messaggio)
-        {
-            Subject = messaggio.Subject;
-            From = messaggio.From.Count > 0 ? new RfcMailAddress(messaggio.From[0]) : null;
-            To = messaggio.To.Select(a => new RfcMailAddress(a)).ToList();
-        }
-
-        public string Subject { get; }
-        public RfcMailAddress From { get; }
-        public List<RfcMailAddress> To { get; }
+        public string Subject;
+        public RfcMailAddress From;
+        public List<RfcMailAddress> To;
     }
 
-    public class RfcMailAddress
+    // ToString() è l'indirizzo come lo dà il messaggio
+    public class RfcMailAddress(InternetAddress indirizzo)
     {
-        private readonly InternetAddress indirizzo;
-
-        public RfcMailAddress(InternetAddress indirizzo)
-        {
-            this.indirizzo = indirizzo;
-        }
-
-        // L'indirizzo come lo dà il messaggio
-        public override string ToString()
-        {
-            return indirizzo.ToString();
-        }
+        public override string ToString() => indirizzo.ToString();
     }
 }

@@ -1,5 +1,4 @@
 // Sostituto (stub) di OpenPop.NET, che qui non si può avere: passa il lavoro a MailKit.
-// Contiene solo i membri che Ricevi usa.
 using MailKit;
 using MailKit.Security;
 using OpenPop.Mime;
@@ -14,10 +13,7 @@ namespace OpenPop.Pop3
         private readonly UltimaRisposta risposta = new UltimaRisposta();
         private readonly MailKit.Net.Pop3.Pop3Client client;
 
-        public Pop3Client()
-        {
-            client = new MailKit.Net.Pop3.Pop3Client(risposta);
-        }
+        public Pop3Client() => client = new MailKit.Net.Pop3.Pop3Client(risposta);
 
         public void Connect(string hostname, int port, bool useSsl)
         {
@@ -36,30 +32,21 @@ namespace OpenPop.Pop3
             }
         }
 
-        public int GetMessageCount()
-        {
-            return client.Count;
-        }
+        public int GetMessageCount() => client.Count;
 
-        // I messaggi sono numerati da 1, MailKit li conta da 0
-        public Message GetMessage(int messageNumber)
-        {
-            return new Message(client.GetMessage(messageNumber - 1));
-        }
+        // Numerati da 1; MailKit conta da 0
+        public Message GetMessage(int messageNumber) => new Message(client.GetMessage(messageNumber - 1));
 
-        public void Disconnect()
-        {
-            client.Disconnect(true);
-        }
+        public void Disconnect() => client.Disconnect(true);
 
-        // Ricorda l'ultima risposta del server, che dice perché ha rifiutato il login
+        // Ricorda l'ultima risposta del server, che dice perché rifiuta il login
         private class UltimaRisposta : IProtocolLogger
         {
             public string Testo = "";
             public IAuthenticationSecretDetector AuthenticationSecretDetector { get; set; }
             public void LogConnect(Uri uri) { }
             public void LogClient(byte[] buffer, int offset, int count) { }
-            public void LogServer(byte[] buffer, int offset, int count) { Testo = Encoding.UTF8.GetString(buffer, offset, count); }
+            public void LogServer(byte[] buffer, int offset, int count) => Testo = Encoding.UTF8.GetString(buffer, offset, count);
             public void Dispose() { }
         }
     }
@@ -67,9 +54,6 @@ namespace OpenPop.Pop3
 
 namespace OpenPop.Pop3.Exceptions
 {
-    // Il server ha rifiutato l'account o la password; Message è il motivo dato dal server
-    public class InvalidLoginException : Exception
-    {
-        public InvalidLoginException(string message, Exception innerException) : base(message, innerException) { }
-    }
+    // Il server ha rifiutato il login; Message ne dà il motivo
+    public class InvalidLoginException(string message, Exception innerException) : Exception(message, innerException);
 }
