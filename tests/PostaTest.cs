@@ -49,9 +49,7 @@ namespace Tests
             Assert.Contains("Errore: ", Invia("sbagliata"));
             Assert.Contains("Errore: account o password errati", Ricevi("sbagliata"));
 
-            var uscita = Ricevi("segreta");
-            Assert.Contains("Numero di messaggi: 0", uscita);
-            Assert.DoesNotContain("Dettagli", uscita);
+            Assert.EndsWith("Numero di messaggi: 0\r\n", Ricevi("segreta"));
         }
 
         private string Invia(string password) => Esegui(Radice + "/001_Invia/src/bin/Debug", "Invia.dll", password + "\rx");
