@@ -41,6 +41,9 @@ namespace Tests
                 + "Corpo del messaggio: Messaggio di test inviato al server SMTP 127.0.0.1\r\n"
                 + "Allegato: computer.jpg (salvato su disco)", uscita);
             Assert.Equal(File.ReadAllBytes($"{Radice}/001_Invia/src/computer.jpg"), File.ReadAllBytes($"{cartella}/computer.jpg"));
+            File.WriteAllText($"{cartella}/computer.jpg", "mio");
+            Assert.Contains("Allegato: 1_computer.jpg", Ricevi("segreta"));
+            Assert.Equal("mio", File.ReadAllText($"{cartella}/computer.jpg"));
         }
 
         [Fact]

@@ -76,9 +76,10 @@ namespace Ricevi
                     foreach (MessagePart parte in email.FindAllAttachments())
                     {
                         // Path.GetFileName keeps only the name part, so every attachment is
-                        // written to the current directory. An attachment with the same name as an
-                        // existing file overwrites it.
+                        // written to the current directory; a taken name gets a number in front.
                         string nome = Path.GetFileName(parte.FileName);
+                        for (int n = 1; File.Exists(nome); n++)
+                            nome = n + "_" + Path.GetFileName(parte.FileName);
                         File.WriteAllBytes(nome, parte.Body);
                         Console.WriteLine("Allegato: {0} (salvato su disco)", nome);
                     }
