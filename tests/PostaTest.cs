@@ -40,7 +40,7 @@ namespace Tests
             Assert.Contains("Da: io@localhost\r\nA: io@localhost;\r\nOggetto: " + oggetti.Groups[2].Value + "\r\n"
                 + "Corpo del messaggio: Messaggio di test inviato al server SMTP 127.0.0.1\r\n"
                 + "Allegato: computer.jpg (salvato su disco)", uscita);
-            Assert.Equal(File.ReadAllBytes($"{Radice}/001_Invia/src/computer.jpg"), File.ReadAllBytes($"{cartella}/computer.jpg"));
+            Assert.Equal(File.ReadAllBytes($"{Radice}/Invia/src/computer.jpg"), File.ReadAllBytes($"{cartella}/computer.jpg"));
             File.WriteAllText($"{cartella}/computer.jpg", "mio");
             Assert.Contains("Allegato: 1_computer.jpg", Ricevi("segreta"));
             Assert.Equal("mio", File.ReadAllText($"{cartella}/computer.jpg"));
@@ -55,9 +55,9 @@ namespace Tests
             Assert.EndsWith("Numero di messaggi: 0\r\n", Ricevi("segreta"));
         }
 
-        private string Invia(string password) => Esegui(Radice + "/001_Invia/src/bin/Debug", "Invia.dll", password + "\rx");
+        private string Invia(string password) => Esegui(Radice + "/Invia/src/bin/Debug", "Invia.dll", password + "\rx");
 
-        private string Ricevi(string password) => Esegui(cartella, Radice + "/002_Ricevi/src/bin/Debug/Ricevi.dll", password + "\r");
+        private string Ricevi(string password) => Esegui(cartella, Radice + "/Ricevi/src/bin/Debug/Ricevi.dll", password + "\r");
 
         // Avvia il programma in un terminale (script) con le impostazioni di ServerPosta, gli scrive i tasti e ne legge l'uscita
         private string Esegui(string cartella, string programma, string tasti)
